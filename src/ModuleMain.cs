@@ -68,7 +68,7 @@ namespace srcdsModule
 
         private void Settings_SettingModified(object sender, SettingModifiedEventArgs e)
         {
-            if (e.SettingName == nameof(Settings.CSGOGamemode) && e.NewValue != null)
+            if (e.SettingName == nameof(Settings.SRCDS.CSGOGamemode) && e.NewValue != null)
             {
                 switch ((SRCDSConfig.CSGOGamemodes)e.NewValue)
                 {
@@ -88,8 +88,8 @@ namespace srcdsModule
                         Settings.SRCDS.mapgroup = "mg_active";
                         break;
                     case SRCDSConfig.CSGOGamemodes.Deathmatch:
-                        Settings.SRCDS.game_mode = 1;
-                        Settings.SRCDS.game_type = 2;
+                        Settings.SRCDS.game_mode = 2;
+                        Settings.SRCDS.game_type = 1;
                         Settings.SRCDS.mapgroup = "mg_allclassic";
                         break;
                     case SRCDSConfig.CSGOGamemodes.Demolition:

@@ -464,6 +464,7 @@ namespace srcdsModule
             if (module.Settings.SourceTV.EnableSourceTV)
             {
                 parameters["+tv_enable"] = "1";
+                parameters["+tv_port"] = module.Settings.SourceTV.SourceTVPort;
                 parameters["+tv_maxclients"] = module.Settings.SourceTV.MaxTVClients;
                 if (module.Settings.SourceTV.AutoRecord)
                     parameters["+tv_autorecord"] = "1";
