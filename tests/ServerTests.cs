@@ -36,7 +36,7 @@ namespace srcdsModule.Tests
             using Instance instance = Started();
 
             Assert.StartsWith($"-game tf -console -usercon -ip 127.0.0.1 -port {instance.Port} +rcon_password ", Arguments(instance));
-            Assert.Contains("console Console: VAC secure mode is activated.", instance.Output.ToString());
+            Assert.True(instance.WaitFor("console Console: VAC secure mode is activated."));
             Assert.Equal(ApplicationState.Ready, instance.Host.App.State);
         }
 
@@ -197,7 +197,7 @@ namespace srcdsModule.Tests
 
             instance.Run("Restart");
 
-            Assert.True(instance.WaitFor("command \"exit\"", mark));
+            Assert.True(instance.WaitFor("info: Sending: exit", mark));
             Assert.True(instance.WaitFor("state Stopped", mark));
             Assert.True(instance.WaitFor("state Ready", mark));
         }
