@@ -61,7 +61,7 @@ namespace Host
 
         public RunningTask CreateTask(string name, string description, bool cancellable = false, bool indeterminate = false, bool hidden = false)
         {
-            var task = new RunningTask(name, cancellable);
+            var task = new RunningTask(cancellable);
             task.ProgressChanged += (s, percent) => output.WriteLine($"task {name}: {percent}%");
             task.StateChanged += (s, e) => output.WriteLine($"task {name}: {e.NewState} {e.Reason}");
             lock (Tasks)

@@ -112,10 +112,9 @@ namespace ModuleShared
     /// <summary>
     /// A task shown in the panel. The host can abort it; whoever runs it ends it.
     /// </summary>
-    public class RunningTask(string name, bool cancellable)
+    public class RunningTask(bool cancellable)
     {
         private int progressPercent;
-        public string Name { get; } = name;
         public bool Cancellable { get; } = cancellable;
         public TaskState State { get; private set; } = TaskState.Running;
         public event EventHandler<TaskStateChangedEventArgs> StateChanged;
