@@ -20,6 +20,14 @@ namespace srcdsModule.Tests
             return instance;
         }
 
+        private static Instance StartedWithAlice()
+        {
+            Instance instance = Started();
+            instance.SendLog($"{Alice} connected, address \"127.0.0.1:27005\"");
+            Assert.True(instance.WaitFor("event UserJoins: Alice"));
+            return instance;
+        }
+
         private static void Eventually(Func<bool> condition)
         {
             var deadline = DateTime.UtcNow.AddSeconds(20);
@@ -132,9 +140,7 @@ namespace srcdsModule.Tests
         [Fact]
         public void KickAndBan_SendTheSessionIdAndAnUnknownIdDoesNothing()
         {
-            using Instance instance = Started();
-            instance.SendLog($"{Alice} connected, address \"127.0.0.1:27005\"");
-            Assert.True(instance.WaitFor("event UserJoins: Alice"));
+            using Instance instance = StartedWithAlice();
             int mark = instance.Mark;
 
             instance.Run("KickUserByID STEAM_1:0:99");
@@ -205,9 +211,7 @@ namespace srcdsModule.Tests
         [Fact]
         public void ACrash_ClearsTheUsersAndStartsTheServerAgain()
         {
-            using Instance instance = Started();
-            instance.SendLog($"{Alice} connected, address \"127.0.0.1:27005\"");
-            Assert.True(instance.WaitFor("event UserJoins: Alice"));
+            using Instance instance = StartedWithAlice();
             int mark = instance.Mark;
 
             Process.GetProcessById(instance.Host.App.ApplicationProcess.Id).Kill();

@@ -74,8 +74,14 @@ namespace RCONPlugin
         {
             Connected = false;
             StartupCheck = false;
-            connection?.Dispose();
-            connection = null;
+            try
+            {
+                Interlocked.Exchange(ref connection, null)?.Dispose();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The server closed the connection first, and CoreRCON has let go of its socket.
+            }
         }
 
         public void Dispose() => Disconnect();
