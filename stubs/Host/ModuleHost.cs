@@ -71,7 +71,7 @@ namespace Host
                         output.WriteLine($"user {user.Name} {user.Id} {user.SessionID} {user.RemoteEndpoint}");
                     break;
                 default:
-                    Call(line, words[0]);
+                    Call(line, words);
                     break;
             }
         }
@@ -79,8 +79,9 @@ namespace Host
         /// <summary>
         /// Calls a [JSONMethod] of WebMethods, a [ScheduleableTask] of the app, or WriteLine.
         /// </summary>
-        private void Call(string line, string name)
+        private void Call(string line, string[] allWords)
         {
+            string name = allWords[0];
             var methods = Web.GetType().GetMethods().Where(m => m.IsDefined(typeof(JSONMethod))).Select(m => (Target: (object)Web, Method: m))
                 .Concat(App.GetType().GetMethods().Where(m => m.IsDefined(typeof(ScheduleableTask)) || m.Name == nameof(App.WriteLine)).Select(m => (Target: (object)App, Method: m)));
             var (target, method) = methods.FirstOrDefault(m => m.Method.Name == name);
@@ -90,7 +91,7 @@ namespace Host
             ParameterInfo[] parameters = method.GetParameters();
             string[] words = line.Split(' ', parameters.Length + 1, StringSplitOptions.RemoveEmptyEntries);
             object[] arguments = parameters.Select((p, i) => p.ParameterType == typeof(string[])
-                    ? line.Split(' ', StringSplitOptions.RemoveEmptyEntries)[(i + 1)..]
+                    ? allWords[(i + 1)..]
                     : Convert.ChangeType(words[i + 1], p.ParameterType))
                 .ToArray();
             try
