@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Stand-in for SteamCMD, Valve's downloader, which can't be had here. It reads +force_install_dir,
 # +app_update and -beta, prints progress in SteamCMD's form and installs the srcds stand-in, kept in
-# srcds-standin/ beside this script, into the install folder.
+# srcds-standin/ beside this script, into the install folder (for app 90 also as hlds_linux).
 dir= app= beta=
 while [ $# -gt 0 ]; do
     case "$1" in
@@ -20,6 +20,6 @@ fi
 # A download takes its time: the install folder is written a second after the start.
 sleep 1
 echo "Update state (0x61) downloading, progress: 50.00 (1 / 2)"
-mkdir -p "$dir" && cp -r "$standin"/. "$dir"/ || { echo "Error! App '$app' could not be written to $dir."; exit 8; }
+mkdir -p "$dir" && cp -r "$standin"/. "$dir"/ && { [ "$app" != 90 ] || cp "$dir/srcds_linux" "$dir/hlds_linux"; } || { echo "Error! App '$app' could not be written to $dir."; exit 8; }
 echo "Update state (0x61) downloading, progress: 100.00 (2 / 2)"
 echo "Success! App '$app'${beta:+ (beta $beta)} fully installed."

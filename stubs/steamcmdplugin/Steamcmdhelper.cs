@@ -36,7 +36,7 @@ namespace steamcmdplugin
         /// </summary>
         public List<AppInfo> AppData { get; } =
         [
-            new() { ID = 90, Server = "Half-Life Dedicated Server", GameName = "valve", ModName = "cstrike", ClientAppID = 10, Srcds = true },
+            new() { ID = 90, Server = "Half-Life Dedicated Server", GameName = "valve", ModName = "cstrike", ClientAppID = 10, ExecutableWin32 = "hlds.exe", ExecutableLinux = "hlds_linux", Srcds = true },
             new() { ID = 740, Server = "Counter-Strike: Global Offensive Dedicated Server", GameName = "csgo", ClientAppID = 730, Srcds = true },
             new() { ID = 4020, Server = "Garry's Mod Dedicated Server", GameName = "garrysmod", ClientAppID = 4000, Srcds = true },
             new() { ID = 232250, Server = "Team Fortress 2 Dedicated Server", GameName = "tf", ClientAppID = 440, Srcds = true },
