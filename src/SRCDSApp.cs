@@ -19,7 +19,7 @@ namespace srcdsModule
             { SupportedOS.Windows, "srcds.exe" },
             { SupportedOS.Linux, "srcds_linux" }
         };
-        private readonly ReadOnlyDictionary<SupportedOS, string> SRCDSAppPaths = new(SRCDSAppPath);
+        private static readonly ReadOnlyDictionary<SupportedOS, string> SRCDSAppPaths = new(new Dictionary<SupportedOS, string>(SRCDSAppPath));
         /// <summary>
         /// ModuleMain module reference
         /// </summary>
@@ -154,8 +154,16 @@ namespace srcdsModule
                 var newFilename = $"{demoFile.CreationTime.AsFileTimestamp()}-{demoFile.Name}";
                 var proposedFilename = Path.Combine(module.Settings.SourceTV.DemoCopyLocation, newFilename);
 
-                if (!File.Exists(proposedFilename))
-                    await Task.Run(() => demoFile.CopyTo(proposedFilename));
+                try
+                {
+                    if (!File.Exists(proposedFilename))
+                        await Task.Run(() => demoFile.CopyTo(proposedFilename));
+                }
+                catch (Exception ex)
+                {
+                    t.End(TaskState.Failed, ex.Message);
+                    return;
+                }
 
                 //Update the progress
                 copiedFiles++;
@@ -218,6 +226,8 @@ namespace srcdsModule
             {
                 CurrentApp = module.Steamcmd.GetAppInfo(e.NewValue.ToString());
                 module.Steamcmd.CurrentApp = CurrentApp;
+                SRCDSAppPath[SupportedOS.Windows] = string.IsNullOrEmpty(CurrentApp?.ExecutableWin32) ? SRCDSAppPaths[SupportedOS.Windows] : CurrentApp.ExecutableWin32;
+                SRCDSAppPath[SupportedOS.Linux] = string.IsNullOrEmpty(CurrentApp?.ExecutableLinux) ? SRCDSAppPaths[SupportedOS.Linux] : CurrentApp.ExecutableLinux;
             }
         }
         #endregion
@@ -630,6 +640,7 @@ namespace srcdsModule
             }
             catch (Exception ex)
             {
+                State = ApplicationState.Failed;
                 return ActionResult.FailureReason(ex.Message);
             }
 

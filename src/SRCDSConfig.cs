@@ -40,8 +40,6 @@ namespace srcdsModule
         {
             // the module is stored in the config, so pull it up from the context.
             SRCDSConfig c = (SRCDSConfig)context;
-            // find where steam is and the maps. Not maps that are valid, just the string we should be looking for.
-            string g = Path.Combine(c.SRCDS.SteamCMDPath, c.Module.Steamcmd.CurrentApp.ID.ToString());
             // The list stays empty when no game name is known or no map folder exists, so the
             // dropdown shows no choices instead of failing.
             List<string> m = new List<string>();
@@ -56,6 +54,8 @@ namespace srcdsModule
             // is named by GameName. The map folder then resolves to <SteamCMDPath>/<steamcmd app
             // id>/<folder>/maps.
             string u = appInfo.ID == 90 ? appInfo.ModName : appInfo.GameName;
+            // find where steam is and the maps. Not maps that are valid, just the string we should be looking for.
+            string g = Path.Combine(c.SRCDS.SteamCMDPath, c.Module.Steamcmd.CurrentApp.ID.ToString());
             string p = Path.Combine(g, u, "maps");
             // check for .bsp and .bz2 in the maps folder.
             if (Directory.Exists(p))

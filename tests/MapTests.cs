@@ -26,12 +26,14 @@ namespace srcdsModule.Tests
         }
 
         [Fact]
-        public void ListMap_IsEmptyForAServerWithNoGameName()
+        public void ListMap_IsEmptyForAServerWithNoGameNameOrNoServer()
         {
             using var instance = new Instance(new() { ["ServerType"] = "Valheim Dedicated Server" });
             instance.Load();
             Touch(Path.Combine(instance.SteamCmdPath, "896660", "maps"), "cp_well.bsp");
 
+            Assert.Empty(instance.Run("list Map"));
+            instance.Run("set ServerType No Such Server");
             Assert.Empty(instance.Run("list Map"));
         }
 

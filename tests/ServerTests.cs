@@ -63,6 +63,36 @@ namespace srcdsModule.Tests
         }
 
         [Fact]
+        public void Start_FailsWhenTheServerCannotBeLaunched()
+        {
+            using var instance = new Instance();
+            instance.Load();
+            Instance.Install(instance.ServerFolder);
+            File.SetUnixFileMode(Path.Combine(instance.ServerFolder, "srcds_linux"), UnixFileMode.UserRead | UnixFileMode.UserWrite);
+
+            Assert.Contains("Permission denied", instance.Run("Start").Last());
+            Assert.Equal(ApplicationState.Failed, instance.Host.App.State);
+        }
+
+        [Fact]
+        public void Start_RunsTheExecutableOfTheServerTypeSwitchedTo()
+        {
+            using var instance = new Instance();
+            instance.Load();
+            instance.Run("set ServerType Half-Life Dedicated Server");
+            Instance.Install(instance.ServerFolder);
+            File.Copy(Path.Combine(instance.ServerFolder, "srcds_linux"), Path.Combine(instance.ServerFolder, "hlds_linux"));
+            instance.StartServer();
+            Assert.Equal("hlds_linux", Path.GetFileName(((Process)instance.Host.App.ApplicationProcess).StartInfo.FileName));
+
+            instance.Run("Kill");
+            Eventually(() => instance.Host.App.State == ApplicationState.Stopped);
+            instance.Run("set ServerType Team Fortress 2 Dedicated Server");
+            instance.StartServer();
+            Assert.Equal("srcds_linux", Path.GetFileName(((Process)instance.Host.App.ApplicationProcess).StartInfo.FileName));
+        }
+
+        [Fact]
         public void Start_CommandLineTakesTheSwitchesFromTheSettings()
         {
             using var instance = new Instance(new()
