@@ -1,4 +1,4 @@
-// J1 (load the module), J2 (change a setting) and J4 (server type dropdown), through the host example.
+// Loading the module, changing a setting and the server type dropdown, through the host example.
 using Host;
 using ModuleShared;
 

@@ -1,4 +1,4 @@
-// J3 (map dropdown) and J14 (map cycle), through the host example.
+// The map dropdown and the map cycle, through the host example.
 namespace srcdsModule.Tests
 {
     public class MapTests

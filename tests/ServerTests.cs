@@ -1,4 +1,4 @@
-// J5 to J12 and J15: the jobs that run the server, through the host example and the srcds stand-in.
+// Running the server and what it reports, through the host example and the srcds stand-in.
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;

@@ -1,4 +1,4 @@
-// J13: update and install through SteamCMD, with the steamcmd stand-in that the test build puts
+// Update and install through SteamCMD, with the steamcmd stand-in that the test build puts
 // beside the tests.
 namespace srcdsModule.Tests
 {
