@@ -26,80 +26,80 @@ namespace srcdsModule
             // Strips only the last extension, so a compressed map such as de_dust2.bsp.bz2 first
             // becomes de_dust2.bsp, and the second strip below turns it into de_dust2. A plain
             // de_dust2.bsp becomes de_dust2 here and skips the second strip.
-            string f = Path.GetFileNameWithoutExtension(input);
+            string name = Path.GetFileNameWithoutExtension(input);
             // check if it ends with .bsp.bz2, we want to remove both extensions from BZIP2 format maps to ensure it works properly
             if (input.ToLower().EndsWith(".bz2"))
             {
-                f = Path.GetFileNameWithoutExtension(f);
+                name = Path.GetFileNameWithoutExtension(name);
             }
-            return f;
+            return name;
         }
 
         // dropdown for maplist.
         public static List<string> GetMapList(object context, IApplicationWrapper app)
         {
             // the module is stored in the config, so pull it up from the context.
-            SRCDSConfig c = (SRCDSConfig)context;
+            SRCDSConfig config = (SRCDSConfig)context;
             // The list stays empty when no game name is known or no map folder exists, so the
             // dropdown shows no choices instead of failing.
-            List<string> m = new List<string>();
-            Steamcmdhelper.AppInfo appInfo = c.Module.CurrentApp;
+            List<string> maps = new List<string>();
+            Steamcmdhelper.AppInfo appInfo = config.Module.CurrentApp;
             // check for valid entry.
             if (string.IsNullOrEmpty(appInfo?.GameName))
             {
                 // a valid game wasnt found.
-                return m;
+                return maps;
             }
             // When the app ID is 90, the game's folder is named by ModName. For every other app it
             // is named by GameName. The map folder then resolves to <SteamCMDPath>/<steamcmd app
             // id>/<folder>/maps.
-            string u = appInfo.ID == 90 ? appInfo.ModName : appInfo.GameName;
+            string gameFolder = appInfo.ID == 90 ? appInfo.ModName : appInfo.GameName;
             // find where steam is and the maps. Not maps that are valid, just the string we should be looking for.
-            string g = Path.Combine(c.SRCDS.SteamCMDPath, c.Module.Steamcmd.CurrentApp.ID.ToString());
-            string p = Path.Combine(g, u, "maps");
+            string appDir = Path.Combine(config.SRCDS.SteamCMDPath, config.Module.Steamcmd.CurrentApp.ID.ToString());
+            string path = Path.Combine(appDir, gameFolder, "maps");
             // check for .bsp and .bz2 in the maps folder.
-            if (Directory.Exists(p))
+            if (Directory.Exists(path))
             {
                 // do the check
-                m = new DirectoryInfo(p)
+                maps = new DirectoryInfo(path)
                     .GetFiles()
                     .Where(f => f.Extension.ToLower() == ".bsp" || f.Extension.ToLower() == ".bz2")
                     .Select(f => GetMapName(f.FullName))
                     .ToList();
             }
             // now check in graphs folder.
-            p = Path.Combine(p, "graphs");
+            path = Path.Combine(path, "graphs");
             // The graphs folder is looked for under the maps path even when the maps folder itself
             // was missing. Here a .ain file named after a map gives that map's name.
-            if (Directory.Exists(p))
+            if (Directory.Exists(path))
             {
                 // do the check
-                var v = new DirectoryInfo(p)
+                var graphMaps = new DirectoryInfo(path)
                     .GetFiles()
                     .Where(f => f.Extension.ToLower() == ".ain" || f.Extension.ToLower() == ".bz2")
                     .Select(f => GetMapName(f.FullName))
-                    .Where(r => !m.Contains(r)) // dedupe the list. (files will exist in both the graphs folder and the root maps folder).
+                    .Where(r => !maps.Contains(r)) // dedupe the list. (files will exist in both the graphs folder and the root maps folder).
                     .ToList();
                 // Only names that were not already found in the maps folder are added, so a map
                 // present in both folders is listed once.
-                m.AddRange(v);
+                maps.AddRange(graphMaps);
             }
             // now check for the workshop folder for maps
-            p = Path.Combine(g, "steamapps", "workshop", "content", appInfo.ClientAppID.ToString());
+            path = Path.Combine(appDir, "steamapps", "workshop", "content", appInfo.ClientAppID.ToString());
             // Workshop content sits under the client app ID with one subfolder per item. Only
             // files directly inside those subfolders are scanned, not files nested deeper.
-            if (Directory.Exists(p))
+            if (Directory.Exists(path))
             {
                 // do the check
-                List<FileInfo> files = new DirectoryInfo(p).GetDirectories().SelectMany(d => d.GetFiles()).ToList();
-                var v = files
+                List<FileInfo> files = new DirectoryInfo(path).GetDirectories().SelectMany(d => d.GetFiles()).ToList();
+                var workshopMaps = files
                     .Where(f => f.Extension.ToLower() == ".bsp" || f.Extension.ToLower() == ".bz2")
                     .Select(f => GetMapName(f.FullName))
                     .ToList();
-                m.AddRange(v);
+                maps.AddRange(workshopMaps);
             }
 
-            return m;
+            return maps;
         }
 
         /// <summary>
