@@ -12,14 +12,14 @@ namespace srcdsModule
     public sealed class SRCDSApp : AppServerBase, IApplicationWrapper, IHasReadableConsole, IHasWriteableConsole, IHasSimpleUserList, IDisposable
     {
         /// <summary>
-        /// Readonly path to executable lookup
+        /// Executable of the current app for each OS
         /// </summary>
         private static readonly Dictionary<SupportedOS, string> SRCDSAppPath = new()
         {
             { SupportedOS.Windows, "srcds.exe" },
             { SupportedOS.Linux, "srcds_linux" }
         };
-        private static readonly ReadOnlyDictionary<SupportedOS, string> SRCDSAppPaths = new(new Dictionary<SupportedOS, string>(SRCDSAppPath));
+        private static readonly ReadOnlyDictionary<SupportedOS, string> DefaultSRCDSAppPaths = new(new Dictionary<SupportedOS, string>(SRCDSAppPath));
         /// <summary>
         /// ModuleMain module reference
         /// </summary>
@@ -51,7 +51,7 @@ namespace srcdsModule
         /// <summary>
         /// Semaphore used when setting up RCON to stop multiple threads from attempting starting it up
         /// </summary>
-        private readonly SemaphoreSlim rconSemphore = new(1, 1);
+        private readonly SemaphoreSlim rconSemaphore = new(1, 1);
         public List<SimpleUser> Users { get; private set; }
         public Steamcmdhelper.AppInfo CurrentApp { get; set; }
         public SRCDSApp(ModuleMain module) : base(null)
@@ -185,8 +185,7 @@ namespace srcdsModule
             if (!rcon.Connected)
                 return;
             module.Log.Info($"Sending message still: {message}");
-            var packet = rcon.PostMessage(new SourceRconPacket { Body = message, Type = SourceRconPacket.PacketType.SERVERDATA_EXECCOMMAND });
-            packet.Wait();
+            rcon.PostMessage(new SourceRconPacket { Body = message, Type = SourceRconPacket.PacketType.SERVERDATA_EXECCOMMAND }).Wait();
             module.Log.Info($"Sent the message.");
         }
 
@@ -215,8 +214,8 @@ namespace srcdsModule
 
             module.Steamcmd.CurrentApp = CurrentApp;
 
-            SRCDSAppPath[SupportedOS.Windows] = string.IsNullOrEmpty(CurrentApp.ExecutableWin32) ? SRCDSAppPaths[SupportedOS.Windows] : CurrentApp.ExecutableWin32;
-            SRCDSAppPath[SupportedOS.Linux] = string.IsNullOrEmpty(CurrentApp.ExecutableLinux) ? SRCDSAppPaths[SupportedOS.Linux] : CurrentApp.ExecutableLinux;
+            SRCDSAppPath[SupportedOS.Windows] = string.IsNullOrEmpty(CurrentApp.ExecutableWin32) ? DefaultSRCDSAppPaths[SupportedOS.Windows] : CurrentApp.ExecutableWin32;
+            SRCDSAppPath[SupportedOS.Linux] = string.IsNullOrEmpty(CurrentApp.ExecutableLinux) ? DefaultSRCDSAppPaths[SupportedOS.Linux] : CurrentApp.ExecutableLinux;
             module.Settings.SettingModified += Settings_SettingModified;
         }
 
@@ -226,8 +225,8 @@ namespace srcdsModule
             {
                 CurrentApp = module.Steamcmd.GetAppInfo(e.NewValue.ToString());
                 module.Steamcmd.CurrentApp = CurrentApp;
-                SRCDSAppPath[SupportedOS.Windows] = string.IsNullOrEmpty(CurrentApp?.ExecutableWin32) ? SRCDSAppPaths[SupportedOS.Windows] : CurrentApp.ExecutableWin32;
-                SRCDSAppPath[SupportedOS.Linux] = string.IsNullOrEmpty(CurrentApp?.ExecutableLinux) ? SRCDSAppPaths[SupportedOS.Linux] : CurrentApp.ExecutableLinux;
+                SRCDSAppPath[SupportedOS.Windows] = string.IsNullOrEmpty(CurrentApp?.ExecutableWin32) ? DefaultSRCDSAppPaths[SupportedOS.Windows] : CurrentApp.ExecutableWin32;
+                SRCDSAppPath[SupportedOS.Linux] = string.IsNullOrEmpty(CurrentApp?.ExecutableLinux) ? DefaultSRCDSAppPaths[SupportedOS.Linux] : CurrentApp.ExecutableLinux;
             }
         }
         #endregion
@@ -259,10 +258,10 @@ namespace srcdsModule
         [MessageHandler(RegexString = @"^\d+/\d+/\d+ - \d+:\d+:\d+: ""(.+?)<(\d+?)><(.+?)><>"" connected, address ""(?:(.+?):(\d+))?""$", Compiled = true)]
         internal bool PlayerJoined(Match match)
         {
-            if (!IPAddress.TryParse(string.IsNullOrWhiteSpace(match.Groups[4].Value) ? "127.0.0.1" : match.Groups[4].Value, out IPAddress iPAddress))
+            if (!IPAddress.TryParse(string.IsNullOrWhiteSpace(match.Groups[4].Value) ? "127.0.0.1" : match.Groups[4].Value, out IPAddress ipAddress))
             {
                 module.Log.Warning($"Unable to parse {match.Groups[4].Value} as an IP address.");
-                iPAddress = IPAddress.Loopback;
+                ipAddress = IPAddress.Loopback;
             }
             _ = int.TryParse(match.Groups[5].Value ?? "0", out int port);
 
@@ -272,7 +271,7 @@ namespace srcdsModule
                 Id = match.Groups[3].Value,
                 SessionID = match.Groups[2].Value,
                 JoinTime = DateTime.UtcNow,
-                RemoteEndpoint = new(iPAddress, port)
+                RemoteEndpoint = new(ipAddress, port)
             };
             Users.Add(user);
             UserJoins?.Invoke(this, new UserEventArgs(user));
@@ -303,15 +302,15 @@ namespace srcdsModule
                 return false;
 
             var killer = match.Groups[1].Value;
-            var killerSteamId = match.Groups[4].Value;
+            var killerTeam = match.Groups[4].Value;
             var killedUniqueId = match.Groups[6].Value;
             var killed = match.Groups[5].Value;
-            var weapon = match.Groups[8].Value;
-            var weaponDescription = match.Groups[9];
+            var killedTeam = match.Groups[8].Value;
+            var weapon = match.Groups[9].Value;
 
             ConsoleEntry e = new()
             {
-                Contents = $"{killer} ({killerSteamId}) killed {killed}/{killedUniqueId} ({weapon}) with {weaponDescription}",
+                Contents = $"{killer} ({killerTeam}) killed {killed}/{killedUniqueId} ({killedTeam}) with {weapon}",
                 Source = "Activity",
                 Type = "Chat",
                 Timestamp = DateTime.UtcNow
@@ -558,7 +557,7 @@ namespace srcdsModule
 
         private void ApplicationProcess_Exited(object sender, EventArgs e)
         {
-            if (sender is not Process p)
+            if (sender is not Process)
                 return;
             rcon?.Disconnect();
             ((Process)ApplicationProcess).Exited -= ApplicationProcess_Exited;
@@ -677,21 +676,21 @@ namespace srcdsModule
         /// </summary>
         async Task<bool> SetupRCON()
         {
-            await rconSemphore.WaitAsync();
+            await rconSemaphore.WaitAsync();
             if (State == ApplicationState.Ready && rcon.Connected)
             {
                 module.Log.Info("RCON is already connected");
                 // Release semaphore if possible
-                if (rconSemphore.CurrentCount == 0)
-                    rconSemphore.Release();
+                if (rconSemaphore.CurrentCount == 0)
+                    rconSemaphore.Release();
                 return true;
             }
             if (State != ApplicationState.Starting && State != ApplicationState.Ready)
             {
                 module.Log.Warning($"Tried to start RCON but server is not in the correct state (Server is in {State} state, expected 'Starting' or 'Ready')");
                 // Release semaphore if possible
-                if (rconSemphore.CurrentCount == 0)
-                    rconSemphore.Release();
+                if (rconSemaphore.CurrentCount == 0)
+                    rconSemaphore.Release();
                 return false;
             }
             module.Log.Info("Setting up RCON...");
@@ -731,8 +730,8 @@ namespace srcdsModule
             finally
             {
                 // Release semaphore if possible
-                if (rconSemphore.CurrentCount == 0)
-                    rconSemphore.Release();
+                if (rconSemaphore.CurrentCount == 0)
+                    rconSemaphore.Release();
             }
         }
 
@@ -895,7 +894,7 @@ namespace srcdsModule
         {
             srcdsUDPlog?.Dispose();
             rcon?.Dispose();
-            rconSemphore?.Dispose();
+            rconSemaphore?.Dispose();
         }
 
         #endregion
