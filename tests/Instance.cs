@@ -92,10 +92,15 @@ namespace srcdsModule.Tests
         /// <summary>
         /// Waits until the transcript holds the text, counting from the position given.
         /// </summary>
-        public bool WaitFor(string text, int from = 0, int seconds = 20)
+        public bool WaitFor(string text, int from = 0, int seconds = 20) => Until(() => Output.ToString()[from..].Contains(text), seconds);
+
+        /// <summary>
+        /// Waits until the condition holds, or the time given runs out.
+        /// </summary>
+        public static bool Until(Func<bool> condition, int seconds = 20)
         {
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (!Output.ToString()[from..].Contains(text))
+            while (!condition())
             {
                 if (DateTime.UtcNow > deadline)
                     return false;

@@ -28,16 +28,6 @@ namespace srcdsModule.Tests
             return instance;
         }
 
-        private static void Eventually(Func<bool> condition)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(20);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "timed out");
-                Thread.Sleep(50);
-            }
-        }
-
         [Fact]
         public void Start_RunsTheServerInItsFolderAndBecomesReady()
         {
@@ -86,7 +76,7 @@ namespace srcdsModule.Tests
             Assert.Equal("hlds_linux", Path.GetFileName(((Process)instance.Host.App.ApplicationProcess).StartInfo.FileName));
 
             instance.Run("Kill");
-            Eventually(() => instance.Host.App.State == ApplicationState.Stopped);
+            Assert.True(Instance.Until(() => instance.Host.App.State == ApplicationState.Stopped));
             instance.Run("set ServerType Team Fortress 2 Dedicated Server");
             instance.StartServer();
             Assert.Equal("srcds_linux", Path.GetFileName(((Process)instance.Host.App.ApplicationProcess).StartInfo.FileName));
@@ -279,7 +269,7 @@ namespace srcdsModule.Tests
             string copies = Directory.CreateTempSubdirectory().FullName;
             using Instance instance = Started(sourceTV: new() { ["EnableSourceTV"] = true, ["AutoCopyDemos"] = true, ["DemoCopyLocation"] = copies });
             instance.Run("RecordDemo match1");
-            Eventually(() => File.Exists(Path.Combine(instance.ServerFolder, "match1.dem")));
+            Assert.True(Instance.Until(() => File.Exists(Path.Combine(instance.ServerFolder, "match1.dem"))));
 
             instance.Run("Stop");
 
@@ -308,7 +298,7 @@ namespace srcdsModule.Tests
 
             Assert.True(instance.WaitFor("state Failed", mark));
             Assert.True(instance.WaitFor("task Starting SRCDS Server: Failed The selected map is not valid.", mark));
-            Eventually(() => instance.Host.App.ApplicationProcess.HasExited);
+            Assert.True(Instance.Until(() => instance.Host.App.ApplicationProcess.HasExited));
         }
 
         [Fact]
